@@ -12,6 +12,10 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Math;
 
 namespace DorraVio
 {
@@ -272,6 +276,139 @@ namespace DorraVio
             d["sid"] = sid;
             try { File.WriteAllText(FilePath, Json.To(d), Encoding.UTF8); }
             catch { }
+        }
+    }
+
+    // Tu cap nhat: tai goi zip da ky, kiem kich thuoc, SHA-256 va chu ky roi giai nen de len thu muc exe
+    internal static class Updater
+    {
+        static readonly object gate = new object();
+        static Thread worker;
+        static string state = "idle", version = "", msg = "";
+        static long got, total;
+
+        // null: da bat dau; "busy": dang cap nhat; con lai: ly do tu choi
+        public static string Start(string ver, string url, string sha256, long size, string sig)
+        {
+            lock ( gate )
+            {
+                if ( worker != null && worker.IsAlive ) return "busy";
+                Uri u;
+                if ( !Uri.TryCreate(url, UriKind.Absolute, out u) || u.Scheme != Uri.UriSchemeHttps ) return "Địa chỉ tải bản cập nhật phải là https.";
+                if ( sha256 == null || !Regex.IsMatch(sha256, "^[0-9a-fA-F]{64}$") ) return "Mã SHA-256 của bản cập nhật không hợp lệ.";
+                if ( size <= 0 ) return "Kích thước bản cập nhật không hợp lệ.";
+                if ( string.IsNullOrEmpty(sig) ) return "Bản cập nhật thiếu chữ ký.";
+                state = "download"; version = ver ?? ""; msg = ""; got = 0; total = size;
+                string want = sha256.ToLowerInvariant();
+                worker = new Thread(() => Run(u, want, size, sig)) { IsBackground = true, Name = "updater" };
+                worker.Start();
+                return null;
+            }
+        }
+
+        public static Dictionary<string, object> Status()
+        {
+            lock ( gate ) return new Dictionary<string, object> { { "state", state }, { "version", version }, { "got", Interlocked.Read(ref got) }, { "total", total }, { "msg", msg } };
+        }
+
+        static void Set(string st, string m) { lock ( gate ) { state = st; msg = m; } }
+
+        static void Run(Uri url, string sha, long size, string sig)
+        {
+            string file = Path.Combine(App.DataDir, "update.zip");
+            try
+            {
+                Directory.CreateDirectory(App.DataDir);
+                var req = (HttpWebRequest)WebRequest.Create(url);
+                req.Proxy = null;
+                req.Timeout = 30000;
+                req.ReadWriteTimeout = 30000;
+                req.UserAgent = "DorraVio-Launcher/" + App.Version;
+                req.Headers[App.ClientHeader] = App.ClientKey;
+                byte[] hash;
+                using ( var resp = req.GetResponse() )
+                using ( Stream s = resp.GetResponseStream() )
+                using ( var fs = File.Create(file) )
+                using ( SHA256 h = SHA256.Create() )
+                {
+                    var buf = new byte[81920];
+                    int n;
+                    while ( ( n = s.Read(buf, 0, buf.Length) ) > 0 )
+                    {
+                        fs.Write(buf, 0, n);
+                        h.TransformBlock(buf, 0, n, null, 0);
+                        Interlocked.Add(ref got, n);
+                    }
+                    h.TransformFinalBlock(buf, 0, 0);
+                    hash = h.Hash;
+                }
+                Set("verify", "");
+                if ( got != size ) throw new InvalidDataException("Kích thước tệp tải về không khớp (" + got + "/" + size + " byte).");
+                if ( BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant() != sha ) throw new InvalidDataException("Mã SHA-256 của tệp tải về không khớp.");
+                if ( !SignatureOk(hash, sig) ) throw new InvalidDataException("Chữ ký bản cập nhật không hợp lệ.");
+                Extract(file);
+                Set("ready", "");
+                App.Log("update " + version + ": sẵn sàng, chờ khởi động lại");
+            }
+            catch ( Exception e )
+            {
+                App.Log("update: " + e.Message);
+                Set("error", e.Message);
+            }
+        }
+
+        // sig: chu ky ECDSA P-256/SHA-256 dang r||s (64 byte, base64); khoa la ECCPUBLICBLOB cua CNG
+        static bool SignatureOk(byte[] hash, string sig)
+        {
+            byte[] s, k = Convert.FromBase64String(App.UpdatePublicKey);
+            try { s = Convert.FromBase64String(sig); }
+            catch ( FormatException ) { return false; }
+            // "ECS1", do dai khoa 32 (little-endian), roi X va Y
+            if ( s.Length != 64 || k.Length != 72 || Encoding.ASCII.GetString(k, 0, 4) != "ECS1" || BitConverter.ToInt32(k, 4) != 32 ) return false;
+            X9ECParameters p = ECNamedCurveTable.GetByName("P-256");
+            var q = p.Curve.CreatePoint(new BigInteger(1, k, 8, 32), new BigInteger(1, k, 40, 32));
+            var v = new ECDsaSigner();
+            v.Init(false, new ECPublicKeyParameters(q, new ECDomainParameters(p.Curve, p.G, p.N, p.H)));
+            return v.VerifySignature(hash, new BigInteger(1, s, 0, 32), new BigInteger(1, s, 32, 32));
+        }
+
+        // Tep dang chay khong ghi de duoc nhung doi ten duoc: cat sang NAME.old, CleanupOld xoa sau
+        static void Extract(string zip)
+        {
+            using ( ZipArchive za = ZipFile.OpenRead(zip) )
+                foreach ( ZipArchiveEntry en in za.Entries )
+                {
+                    string dst = Path.Combine(App.BaseDir, en.FullName);
+                    if ( en.Name.Length == 0 ) { Directory.CreateDirectory(dst); continue; }
+                    Directory.CreateDirectory(Path.GetDirectoryName(dst));
+                    if ( File.Exists(dst) )
+                    {
+                        if ( File.Exists(dst + ".old") ) File.Delete(dst + ".old");
+                        File.Move(dst, dst + ".old");
+                    }
+                    en.ExtractToFile(dst);
+                }
+        }
+
+        // Chay lai exe voi --after-update; Main cua ban moi cho tien trinh nay thoat. Nem loi neu khong chay duoc.
+        public static void Restart()
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath, "--after-update") { UseShellExecute = false });
+        }
+
+        // Xoa cac tep *.old do lan cap nhat truoc de lai; tep con dang dung thi bo qua
+        public static void CleanupOld()
+        {
+            try
+            {
+                foreach ( string f in Directory.GetFiles(App.BaseDir, "*.old", SearchOption.AllDirectories) )
+                {
+                    try { File.Delete(f); }
+                    catch ( IOException ) { }
+                    catch ( UnauthorizedAccessException ) { }
+                }
+            }
+            catch ( Exception e ) { App.Log("cleanup: " + e.Message); }
         }
     }
 
