@@ -804,7 +804,7 @@ namespace DorraVio
             try
             {
                 var req = e.Request;
-                try { req.Headers.SetHeader("X-WLY-L", "LAUNCHER_KEY_PLACEHOLDER"); }
+                try { req.Headers.SetHeader(App.ClientHeader, App.ClientKey); }
                 catch (Exception ex) { App.Log("header: " + ex.Message); }
                 // Only whole-file GETs are answered from ResCache. POSTs and Range requests always
                 // go to the server, but they still carry the header set above.

@@ -14,6 +14,7 @@ namespace DorraVio
             // Tls12 is added.
             try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(3072 | 12288); }
             catch (NotSupportedException) { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
+            if (Array.IndexOf(args, "--selftest") >= 0) { return SelfTest(); }
             // Tên mutex theo WLY_DATA_DIR (chế độ cách ly).
             string mtx = (Environment.GetEnvironmentVariable("WLY_DATA_DIR") != null) ? "DorraVio3_Launcher_isolated" : "DorraVio3_Launcher";
             bool afterUpdate = Array.IndexOf(args, "--after-update") >= 0;

@@ -166,7 +166,7 @@ static class ResCache {
         rq.Timeout = 20000; rq.ReadWriteTimeout = 20000;
         rq.Proxy = null; rq.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
         rq.UserAgent = "DorraVio-Launcher/1.22";
-        rq.Headers["X-WLY-L"] = "YOUR_LAUNCHER_KEY";
+        rq.Headers[App.ClientHeader] = App.ClientKey;
         byte[] data;
         try {
             using (HttpWebResponse r = (HttpWebResponse)rq.GetResponse())
@@ -381,7 +381,7 @@ static class ResCache {
             HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(origin + "/res-manifest.txt");
             rq.Timeout = 15000; rq.ReadWriteTimeout = 15000; rq.Proxy = null;
             rq.UserAgent = "DorraVio-Launcher/1.22";
-            rq.Headers["X-WLY-L"] = "YOUR_LAUNCHER_KEY";
+            rq.Headers[App.ClientHeader] = App.ClientKey;
             rq.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             // If-None-Match is sent only when both the manifest and its ETag exist, so a 304
             // always has a local copy to fall back to.

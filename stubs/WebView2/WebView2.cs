@@ -49,6 +49,9 @@ namespace Microsoft.Web.WebView2.WinForms
 
         internal string Name2 { get { lock (views) return views.Count > 0 && views[0] == this ? "panel" : "game"; } }
 
+        // A browser view takes the keyboard focus when it is clicked.
+        protected override void OnMouseDown(MouseEventArgs e) { Focus(); base.OnMouseDown(e); }
+
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);

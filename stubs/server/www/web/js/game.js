@@ -1,0 +1,1 @@
+localStorage.setItem('wly.diag', 'game.js nạp lúc ' + new Date().toISOString());
