@@ -15,4 +15,4 @@ fi
 cert-sync --quiet --user "$server/data/localhost.crt" > /dev/null
 printf '{"api":"https://localhost:%s","play":"https://localhost:%s/web/index.html"}\n' "$port" "$port" > "$bin/launcher.json"
 cd "$bin"
-if [ -n "$DISPLAY" ]; then exec mono DorraVio.exe "$@"; else exec xvfb-run -a mono DorraVio.exe "$@"; fi
+if [ -n "$DISPLAY" ]; then exec mono DorraVio.exe "$@"; else exec xvfb-run -a -s "-screen 0 1600x1000x24" mono DorraVio.exe "$@"; fi

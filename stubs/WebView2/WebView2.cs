@@ -6,7 +6,8 @@
 //    WebResourceRequested or a plain GET) and reports NavigationCompleted;
 //  - plays the page side from standard input, a line each: "panel TEXT" / "game TEXT" (the page
 //    posts TEXT), "VIEW nav URL", "VIEW popup URL", "VIEW crash browser|render|unresponsive";
-//  - prints PostWebMessageAsString(TEXT) as "VIEW TEXT" on standard output.
+//  - prints PostWebMessageAsString(TEXT) as "VIEW TEXT" on standard output, and each document a
+//    view loads as "VIEW loads URL" on standard error.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -222,6 +223,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, e);
             if (e.Cancel || Closed) return;
             Source = uri;
+            Console.Error.WriteLine(owner.Name2 + " loads " + uri);
             owner.Invalidate();
             Load(uri, ++navId);
         }

@@ -28,8 +28,11 @@ namespace DorraVio.Tests
         static readonly string Src = Path.Combine(Root, "stubs", "server");
 
         // The server list, the news and www/ are copied, so a test can change them.
+        public static Stand Current;
+
         public Stand()
         {
+            Current = this;
             foreach (var f in Directory.GetFiles(Src, "*.json")) File.Copy(f, Path.Combine(Site, Path.GetFileName(f)));
             foreach (var f in Directory.GetFiles(Path.Combine(Src, "www"), "*", SearchOption.AllDirectories))
             {
@@ -60,13 +63,15 @@ namespace DorraVio.Tests
         public void Dispose() { Stop(); }
 
         // Waits for the server to log a request line starting with prefix, e.g. "POST /api/logout 200".
-        public bool SawRequest(string prefix, int ms = 10000)
+        public bool SawRequest(string prefix, int ms = 10000) { return NextRequest(prefix, ms) != null; }
+
+        public string NextRequest(string prefix, int ms = 10000)
         {
             string line;
             var end = DateTime.UtcNow.AddMilliseconds(ms);
             while (Requests.TryTake(out line, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
-                if (line.StartsWith(prefix)) return true;
-            return false;
+                if (line.StartsWith(prefix)) return line;
+            return null;
         }
 
         public static string Temp(string name)
@@ -99,7 +104,7 @@ namespace DorraVio.Tests
             lock (sb) return sb.ToString();
         }
 
-        public static Process Spawn(string file, string args, Dictionary<string, string> env, Action<string> onLine)
+        public static Process Spawn(string file, string args, Dictionary<string, string> env, Action<string> onLine, Action<string> onError = null)
         {
             var psi = new ProcessStartInfo(file, args)
             {
@@ -109,7 +114,7 @@ namespace DorraVio.Tests
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             var p = new Process { StartInfo = psi };
             p.OutputDataReceived += (s, e) => { if (e.Data != null && onLine != null) onLine(e.Data); };
-            p.ErrorDataReceived += (s, e) => { };
+            p.ErrorDataReceived += (s, e) => { if (e.Data != null && onError != null) onError(e.Data); };
             p.Start();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
@@ -128,11 +133,15 @@ namespace DorraVio.Tests
         public readonly Process Proc;
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         readonly List<string> seen = new List<string>();
+        public readonly List<string> Loads = new List<string>();
+        readonly int startLoads;
         int nextId;
 
         public Launcher(string data = null, string args = "")
         {
             Data = data ?? Stand.Temp("data");
+            string old;
+            while (Stand.Current != null && Stand.Current.Requests.TryTake(out old)) { }
             // The external browser: a stand-in xdg-open that writes down the URL it was given.
             string tools = Path.Combine(Data, "tools");
             Directory.CreateDirectory(tools);
@@ -141,7 +150,22 @@ namespace DorraVio.Tests
             Proc = Stand.Spawn("mono", "DorraVio.exe " + args, new Dictionary<string, string>
             {
                 { "WLY_DATA_DIR", Data }, { "PATH", tools + ":" + Environment.GetEnvironmentVariable("PATH") }
-            }, l => lines.Add(l));
+            }, l => lines.Add(l), l => { if (l.Contains(" loads ")) lock (Loads) Loads.Add(l); });
+            startLoads = PanelLoads;
+        }
+
+        public int PanelLoads { get { return Log.Split('\n').Count(x => x.Contains("panel nạp xong")); } }
+
+        // Waits for a view to load a document whose line ("VIEW loads URL") starts with prefix.
+        public string WaitLoad(string prefix, int after = 0)
+        {
+            var end = DateTime.UtcNow.AddSeconds(15);
+            for (;;)
+            {
+                lock (Loads) { var l = Loads.Skip(after).FirstOrDefault(x => x.StartsWith(prefix)); if (l != null) return l; }
+                if (DateTime.UtcNow > end) throw new TimeoutException("no view loaded " + prefix);
+                Thread.Sleep(100);
+            }
         }
 
         public string LogPath { get { return Path.Combine(Data, "launcher.log"); } }
@@ -160,7 +184,10 @@ namespace DorraVio.Tests
             return Next(m => m.ContainsKey("id") && Convert.ToInt32(m["id"]) == id, "reply to " + cmd);
         }
 
-        public Dictionary<string, object> Event(string name) { return Next(m => Json.Str(m, "event") == name, "event " + name); }
+        public Dictionary<string, object> Event(string name, Func<Dictionary<string, object>, bool> also = null)
+        {
+            return Next(m => Json.Str(m, "event") == name && (also == null || also(m)), "event " + name);
+        }
 
         Dictionary<string, object> Next(Func<Dictionary<string, object>, bool> want, string what, int ms = 30000)
         {
@@ -179,7 +206,15 @@ namespace DorraVio.Tests
             }
         }
 
-        public void WaitPanelReady() { WaitLog("panel nạp xong"); }
+        public void WaitPanelReady(int loads = 1)
+        {
+            var end = DateTime.UtcNow.AddSeconds(30);
+            while (PanelLoads < startLoads + loads)
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException("the panel did not load:\n" + Log);
+                Thread.Sleep(100);
+            }
+        }
 
         public void WaitLog(string text, int ms = 30000)
         {
@@ -195,7 +230,8 @@ namespace DorraVio.Tests
         {
             user = user ?? "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
             var a = new Dictionary<string, object> { { "user", user }, { "pass", "matkhau1" } };
-            Assert.True(Json.Bool(Call("register", a), "ok"));
+            var reg = Call("register", a);
+            Assert.True(Json.Bool(reg, "ok"), Json.To(reg));
             if (more != null) foreach (var kv in more) a[kv.Key] = kv.Value;
             var r = Call("login", a);
             Assert.True(Json.Bool(r, "ok"), Json.To(r));
@@ -210,7 +246,12 @@ namespace DorraVio.Tests
             Assert.Equal("game", Json.Str(Event("mode"), "mode"));
         }
 
-        public bool Exited(int ms = 20000) { return Proc.WaitForExit(ms); }
+        public bool Exited(int ms = 20000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!Proc.HasExited && DateTime.UtcNow < end) Thread.Sleep(100);
+            return Proc.HasExited;
+        }
 
         // Ends this launcher and any other it started (a restart) from the same data folder.
         public void Dispose()

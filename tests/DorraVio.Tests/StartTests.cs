@@ -21,7 +21,7 @@ namespace DorraVio.Tests
             using (var l = new Launcher())
             {
                 l.WaitLog("panel nạp xong: ok=True");
-                string geo = Stand.Run("xdotool", "search --sync --name \"Long$\" getwindowname %1 getwindowgeometry %1");
+                string geo = Stand.Run("xdotool", "search --sync --onlyvisible --name \"Long$\" getwindowname %1 getwindowgeometry %1");
                 Assert.Contains("Ngọa Long", geo);
                 Assert.Contains("1000x600", geo);
                 l.WaitLog("rescache: tải trước xong");
@@ -37,7 +37,8 @@ namespace DorraVio.Tests
             var release = new ManualResetEventSlim();
             var holder = new Thread(() =>
             {
-                var slots = Enumerable.Range(0, 3).Select(i => new Mutex(true, mtx + "_slot" + i)).ToList();
+                var slots = Enumerable.Range(0, 3).Select(i => new Mutex(false, mtx + "_slot" + i)).ToList();
+                slots.ForEach(m => m.WaitOne());
                 held.Set();
                 release.Wait();
                 slots.ForEach(m => m.ReleaseMutex());
