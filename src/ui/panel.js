@@ -152,7 +152,7 @@
     e.preventDefault();
     var f = this;
     send('report', { desc: field(f, 'desc'), attach: field(f, 'attach'), sid: sid })
-      .then(function (r) { say(f.querySelector('.msg'), r, 'Đã gửi báo lỗi #' + r.id + '.'); if (r.ok) f.elements.desc.value = ''; });
+      .then(function (r) { say(f.querySelector('.msg'), r, 'Đã gửi báo lỗi.'); if (r.ok) f.elements.desc.value = ''; });
   };
 
   // ----- cập nhật -----
