@@ -51,7 +51,7 @@ namespace DorraVio.Tests
                 for (int i = 0; i < 200 && shown == null; i++)
                 {
                     Thread.Sleep(100);
-                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(x => x.IsHandleCreated && x.Visible).ToList())
                     {
                         shown = string.Join("|", f.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
                             .Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(f)));
@@ -61,12 +61,21 @@ namespace DorraVio.Tests
             });
             closer.Start();
             int rc = -1;
-            var main = new Thread(() => rc = (int)typeof(App).Assembly.GetType("DorraVio.Program")
-                .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
+            Exception failed = null;
+            var main = new Thread(() =>
+            {
+                try
+                {
+                    rc = (int)typeof(App).Assembly.GetType("DorraVio.Program")
+                        .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+                }
+                catch (Exception e) { failed = e; }
+            });
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
             Assert.True(main.Join(30000));
             release.Set();
+            Assert.Null(failed);
             Assert.Equal(0, rc);
             Assert.Contains("Đã mở tối đa 3 cửa sổ", shown);
         }
