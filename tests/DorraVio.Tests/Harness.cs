@@ -63,15 +63,13 @@ namespace DorraVio.Tests
         public void Dispose() { Stop(); }
 
         // Waits for the server to log a request line starting with prefix, e.g. "POST /api/logout 200".
-        public bool SawRequest(string prefix, int ms = 10000) { return NextRequest(prefix, ms) != null; }
-
-        public string NextRequest(string prefix, int ms = 10000)
+        public bool SawRequest(string prefix, int ms = 10000)
         {
             string line;
             var end = DateTime.UtcNow.AddMilliseconds(ms);
             while (Requests.TryTake(out line, Math.Max(0, (int)(end - DateTime.UtcNow).TotalMilliseconds)))
-                if (line.StartsWith(prefix)) return line;
-            return null;
+                if (line.StartsWith(prefix)) return true;
+            return false;
         }
 
         public static string Temp(string name)
