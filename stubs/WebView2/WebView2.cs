@@ -48,7 +48,7 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.FromResult(0);
         }
 
-        internal string Name2 { get { lock (views) return views.Count > 0 && views[0] == this ? "panel" : "game"; } }
+        internal string ViewName { get { lock (views) return views.Count > 0 && views[0] == this ? "panel" : "game"; } }
 
         // A browser view takes the keyboard focus when it is clicked.
         protected override void OnMouseDown(MouseEventArgs e) { Focus(); base.OnMouseDown(e); }
@@ -56,7 +56,7 @@ namespace Microsoft.Web.WebView2.WinForms
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            string text = "WebView2 (stand-in): " + Name2 + "\n" + (CoreWebView2 == null ? "" : CoreWebView2.Source);
+            string text = "WebView2 (stand-in): " + ViewName + "\n" + (CoreWebView2 == null ? "" : CoreWebView2.Source);
             TextRenderer.DrawText(e.Graphics, text, Font, ClientRectangle, Color.Gainsboro,
                 TextFormatFlags.WordBreak | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
@@ -210,7 +210,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             lock (Console.Out)
             {
-                Console.Out.WriteLine(owner.Name2 + " " + webMessageAsString);
+                Console.Out.WriteLine(owner.ViewName + " " + webMessageAsString);
                 Console.Out.Flush();
             }
         }
@@ -223,7 +223,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, e);
             if (e.Cancel || Closed) return;
             Source = uri;
-            Console.Error.WriteLine(owner.Name2 + " loads " + uri);
+            Console.Error.WriteLine(owner.ViewName + " loads " + uri);
             owner.Invalidate();
             Load(uri, ++navId);
         }
