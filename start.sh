@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the launcher here: the stand-in game server (stubs/server) on localhost, Mono told to
-# trust its certificate, launcher.json beside DorraVio.exe pointing at it, then DorraVio.exe
+# trust its certificate in a configuration folder of the project's own (XDG_CONFIG_HOME under
+# stubs/server/data, so the user's own Mono store stays as it is), launcher.json beside DorraVio.exe pointing at it, then DorraVio.exe
 # under Mono (on the display in DISPLAY, else on a new Xvfb). Arguments go to DorraVio.exe.
 # WLY_PORT sets the server's port (5443); build first (README).
 set -e
@@ -12,6 +13,7 @@ if ! (exec 3<>"/dev/tcp/localhost/$port") 2>/dev/null; then
   (cd "$server" && exec dotnet bin/Debug/net10.0/server.dll --port "$port" --root "$server" > "$server/data.log" 2>&1 &)
   for i in $(seq 1 100); do (exec 3<>"/dev/tcp/localhost/$port") 2>/dev/null && break; sleep 0.2; done
 fi
+export XDG_CONFIG_HOME="$server/data/config"
 cert-sync --quiet --user "$server/data/localhost.crt" > /dev/null
 printf '{"api":"https://localhost:%s","play":"https://localhost:%s/web/index.html"}\n' "$port" "$port" > "$bin/launcher.json"
 cd "$bin"

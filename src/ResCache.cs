@@ -123,8 +123,13 @@ static class ResCache {
                     }
                 } catch {}
                 // Forget the bad copy so later Get calls go straight to Fetch instead of
-                // re-reading it.
-                lock (gate) have.Remove(path);
+                // re-reading it, and take it off the totals, which Fetch adds again when the fresh
+                // copy lands.
+                lock (gate) if (have.Remove(path)) {
+                    diskBytes -= size; diskFiles--;
+                    if (e.Tier <= 1) { haveBytes -= size; haveFiles--; }
+                    if (e.Tier == 0) t0Have -= size;
+                }
                 return Fetch(path).Result;              // joins a download already in flight, if any
             });
         }

@@ -70,6 +70,7 @@
     $('login').hidden = false;
     var f = $('loginForm');
     f.elements.user.value = saved.user || '';
+    f.elements.pass.value = '';
     f.elements.remember.checked = !!saved.remember;
     f.elements.auto.checked = !!saved.auto;
   }
@@ -91,6 +92,8 @@
     $('login').hidden = true;
     $('lobby').hidden = false;
     $('userName').textContent = user;
+    $('forget').checked = false;
+    send('boot').then(function (b) { saved = b.saved || {}; }); // what the launcher now keeps, for the form after a logout
     if (warn) toast(warn, true);
     api('/api/servers').then(function (r) {
       list($('servers'), r.servers, function (li, s) {

@@ -5,7 +5,8 @@
 //  - loads documents for real (a mapped host from its folder, other URLs through
 //    WebResourceRequested or a plain GET) and reports NavigationCompleted;
 //  - plays the page side from standard input, a line each: "panel TEXT" / "game TEXT" (the page
-//    posts TEXT), "VIEW nav URL", "VIEW popup URL", "VIEW crash browser|render|unresponsive";
+//    posts TEXT), "VIEW nav URL", "VIEW popup URL", "VIEW crash browser|render|unresponsive",
+//    "VIEW cdp EVENT JSON" (a DevTools protocol event with JSON as its parameters);
 //  - prints PostWebMessageAsString(TEXT) as "VIEW TEXT" on standard output, and each document a
 //    view loads as "VIEW loads URL" on standard error.
 using System;
@@ -163,6 +164,7 @@ namespace Microsoft.Web.WebView2.Core
         readonly Dictionary<string, string> hosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly List<KeyValuePair<string, CoreWebView2WebResourceContext>> filters = new List<KeyValuePair<string, CoreWebView2WebResourceContext>>();
         readonly List<string> scripts = new List<string>();
+        readonly Dictionary<string, CoreWebView2DevToolsProtocolEventReceiver> receivers = new Dictionary<string, CoreWebView2DevToolsProtocolEventReceiver>();
         int navId;
         internal bool Closed;
 
@@ -203,7 +205,9 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2DevToolsProtocolEventReceiver GetDevToolsProtocolEventReceiver(string eventName)
         {
-            return new CoreWebView2DevToolsProtocolEventReceiver();
+            CoreWebView2DevToolsProtocolEventReceiver r;
+            if (!receivers.TryGetValue(eventName, out r)) receivers[eventName] = r = new CoreWebView2DevToolsProtocolEventReceiver();
+            return r;
         }
 
         public void PostWebMessageAsString(string webMessageAsString)
@@ -300,6 +304,12 @@ namespace Microsoft.Web.WebView2.Core
             string verb = sp < 0 ? text : text.Substring(0, sp), arg = sp < 0 ? "" : text.Substring(sp + 1).Trim();
             if (verb == "nav") Navigate(arg);
             else if (verb == "popup") NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = arg, IsUserInitiated = true });
+            else if (verb == "cdp")
+            {
+                int sp2 = arg.IndexOf(' ');
+                CoreWebView2DevToolsProtocolEventReceiver r;
+                if (receivers.TryGetValue(sp2 < 0 ? arg : arg.Substring(0, sp2), out r)) r.Raise(sp2 < 0 ? "{}" : arg.Substring(sp2 + 1));
+            }
             else if (verb == "crash")
             {
                 var kind = arg == "browser" ? CoreWebView2ProcessFailedKind.BrowserProcessExited
@@ -321,6 +331,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         internal CoreWebView2DevToolsProtocolEventReceiver() { }
         public event EventHandler<CoreWebView2DevToolsProtocolEventReceivedEventArgs> DevToolsProtocolEventReceived;
+        internal void Raise(string json) { DevToolsProtocolEventReceived?.Invoke(this, new CoreWebView2DevToolsProtocolEventReceivedEventArgs { ParameterObjectAsJson = json }); }
     }
 
     public class CoreWebView2DevToolsProtocolEventReceivedEventArgs : EventArgs

@@ -121,6 +121,13 @@ namespace DorraVio.Tests
                 var lines = l.Log.Split('\n');
                 Assert.Single(lines, x => x.Contains("game exception: x is not defined"));
                 Assert.Contains(lines, x => x.TrimEnd().EndsWith("game exception: " + new string('y', 300)));
+                // console entries through the DevTools protocol: errors and warnings only, once each
+                foreach (var level in new[] { "error", "info", "error", "warning" })
+                    l.Send("game cdp Log.entryAdded {\"entry\":{\"level\":\"" + level + "\",\"text\":\"c " + level + "\",\"url\":\"u.js\"}}");
+                l.WaitLog("game warning: c warning u.js");
+                lines = l.Log.Split('\n');
+                Assert.Single(lines, x => x.Contains("game error: c error u.js"));
+                Assert.DoesNotContain("c info", l.Log);
             }
         }
 
@@ -139,6 +146,19 @@ namespace DorraVio.Tests
                 var end = DateTime.UtcNow.AddSeconds(10);
                 while (Json.Str(l.Call("res"), "hits") == "0" && DateTime.UtcNow < end) System.Threading.Thread.Sleep(100);
                 Assert.Equal("1", Json.Str(l.Call("res"), "hits"));
+                // a script whose copy on disk is bad is fetched again and counted once
+                byte[] js = File.ReadAllBytes(Path.Combine(stand.Site, "www", "web", "js", "game.js"));
+                string index = Path.Combine(data, "res", "index.txt");
+                string copy = Directory.GetFiles(Path.Combine(data, "res"), "*", SearchOption.AllDirectories).Single(f => File.ReadAllBytes(f).SequenceEqual(js));
+                File.WriteAllBytes(copy, new byte[js.Length]);
+                l.Send("game nav https://localhost:" + stand.Port + "/web/js/game.js");
+                l.WaitLog("rescache /web/js/game.js: tệp trên đĩa sai SHA-256, tải lại");
+                end = DateTime.UtcNow.AddSeconds(10);
+                while (File.ReadAllText(index).Split('\n').Count(x => x.EndsWith("/web/js/game.js")) < 2 && DateTime.UtcNow < end) System.Threading.Thread.Sleep(100);
+                Assert.Equal(js, File.ReadAllBytes(copy));
+                r = l.Call("res");
+                Assert.Equal("4", Json.Str(r, "haveFiles"));
+                Assert.Equal("4", Json.Str(r, "diskFiles"));
             }
             // a stale index line is pruned; the manifest comes back 304 and the files stay
             File.AppendAllText(Path.Combine(data, "res", "index.txt"), "s:00\t/web/old.png\n");

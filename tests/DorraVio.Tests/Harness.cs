@@ -42,6 +42,8 @@ namespace DorraVio.Tests
             }
             Start();
             string crt = Path.Combine(Src, "data", "localhost.crt");
+            // Mono's store in a folder of the project's own, as start.sh does, for cert-sync and each launcher.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Src, "data", "config"));
             Run("cert-sync", "--quiet --user \"" + crt + "\"");
             File.WriteAllText(Path.Combine(Bin, "launcher.json"),
                 "{\"api\":\"https://localhost:" + Port + "\",\"play\":\"https://localhost:" + Port + "/web/index.html\"}");
