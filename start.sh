@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Starts the launcher here: the stand-in game server (stubs/server) on localhost, Mono told to
 # trust its certificate in a configuration folder of the project's own (XDG_CONFIG_HOME under
-# stubs/server/data, so the user's own Mono store stays as it is), launcher.json beside DorraVio.exe pointing at it, then DorraVio.exe
-# under Mono (on the display in DISPLAY, else on a new Xvfb). Arguments go to DorraVio.exe.
+# stubs/server/data, so the user's own Mono store stays as it is), launcher.json beside
+# DorraVio.exe pointing at it, then DorraVio.exe under Mono (on the display in DISPLAY, else on a
+# new Xvfb). Arguments go to DorraVio.exe.
 # WLY_PORT sets the server's port (5443); build first (README).
 set -e
 here=$(cd "$(dirname "$0")" && pwd)

@@ -125,11 +125,7 @@ static class ResCache {
                 // Forget the bad copy so later Get calls go straight to Fetch instead of
                 // re-reading it, and take it off the totals, which Fetch adds again when the fresh
                 // copy lands.
-                lock (gate) if (have.Remove(path)) {
-                    diskBytes -= size; diskFiles--;
-                    if (e.Tier <= 1) { haveBytes -= size; haveFiles--; }
-                    if (e.Tier == 0) t0Have -= size;
-                }
+                lock (gate) if (have.Remove(path)) Tally(e, -1);
                 return Fetch(path).Result;              // joins a download already in flight, if any
             });
         }
@@ -224,9 +220,7 @@ static class ResCache {
             // keeps the earlier count.
             bool fresh = !have.ContainsKey(path);
             have[path] = e.Ver;
-            if (fresh) { diskBytes += e.Size; diskFiles++; }
-            if (fresh && e.Tier <= 1) { haveBytes += e.Size; haveFiles++; }
-            if (fresh && e.Tier == 0) t0Have += e.Size;
+            if (fresh) Tally(e, 1);
         }
         lock (indexLock) {
             // The index is only appended here. LoadIndex keeps the last line for each path, so a
@@ -235,6 +229,13 @@ static class ResCache {
             catch (Exception ie) { App.Log("rescache index: " + ie.Message); }
         }
         return data;
+    }
+
+    // Adds (1) or takes off (-1) a file on disk in the totals; the caller holds gate.
+    static void Tally(Entry e, int sign) {
+        diskBytes += sign * e.Size; diskFiles += sign;
+        if (e.Tier <= 1) { haveBytes += sign * e.Size; haveFiles += sign; }
+        if (e.Tier == 0) t0Have += sign * e.Size;
     }
 
     static string FileOf(string path) {

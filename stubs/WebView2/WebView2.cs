@@ -306,9 +306,9 @@ namespace Microsoft.Web.WebView2.Core
             else if (verb == "popup") NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = arg, IsUserInitiated = true });
             else if (verb == "cdp")
             {
-                int sp2 = arg.IndexOf(' ');
+                string[] ev = arg.Split(new[] { ' ' }, 2);
                 CoreWebView2DevToolsProtocolEventReceiver r;
-                if (receivers.TryGetValue(sp2 < 0 ? arg : arg.Substring(0, sp2), out r)) r.Raise(sp2 < 0 ? "{}" : arg.Substring(sp2 + 1));
+                if (receivers.TryGetValue(ev[0], out r)) r.Raise(ev.Length > 1 ? ev[1] : "{}");
             }
             else if (verb == "crash")
             {
