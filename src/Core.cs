@@ -181,7 +181,14 @@ namespace DorraVio
                 var hr = e.Response as HttpWebResponse;
                 if ( hr == null ) return Err("network", "Không kết nối được máy chủ tài khoản. Kiểm tra mạng rồi thử lại.");
                 status = (int)hr.StatusCode;
-                using ( hr ) text = new StreamReader(hr.GetResponseStream(), Encoding.UTF8).ReadToEnd();
+                // An error body cut off midway is read as none, so the status alone decides below.
+                try { using ( hr ) text = new StreamReader(hr.GetResponseStream(), Encoding.UTF8).ReadToEnd(); }
+                catch ( IOException ) { text = ""; }
+            }
+            catch ( IOException )
+            {
+                // The connection dropped or stalled while the body was read, after the headers came.
+                return Err("network", "Không kết nối được máy chủ tài khoản. Kiểm tra mạng rồi thử lại.");
             }
             Dictionary<string, object> d;
             // Malformed text becomes an empty object and so falls to the "ok" check below.

@@ -191,8 +191,8 @@ static class ResCache {
         }
         if (data.Length != e.Size) { return data; }      // serve it, just do not store a file the manifest disagrees with
         // A checksum mismatch marks the path gone and returns null, so the bytes are neither
-        // stored nor served.
-        if (!string.IsNullOrEmpty(e.Sha) && Sha256Hex(data) != e.Sha) {
+        // stored nor served. As in Get, a Sha that is not 64 characters skips the check.
+        if (e.Sha.Length == 64 && Sha256Hex(data) != e.Sha) {
             bool first; lock (gate) first = gone.Add(path);
             if (first) App.Log("rescache " + path + ": SHA-256 không khớp danh sách, không lưu, không dùng");
             return null;

@@ -46,8 +46,11 @@ namespace DorraVio {
                                 }
                             }));
                         } catch {
+                            // Chưa có handle hoặc giao diện đã đóng: tắt hẳn để Enabled đúng và Start
+                            // sau chạy lại được (trừ khi Stop/Start đã giao cho luồng mới).
                             queued = 0;
-                            break; // giao diện đã đóng
+                            if (my == gen) on = false;
+                            break;
                         }
                     }
                 }

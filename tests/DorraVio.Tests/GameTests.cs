@@ -28,6 +28,22 @@ namespace DorraVio.Tests
                 l.Send("game {\"cmd\":\"key\",\"key\":\"F2\"}");
                 Assert.True(Json.Bool(l.Event("mode"), "collapsed"));
             }
+            // The slide's timer, started before its window has a handle, turns itself off, and
+            // starts again and ticks once the handle is there.
+            using (var c = new System.Windows.Forms.Control())
+            {
+                var t = new VsyncTimer(c);
+                int ticks = 0;
+                t.Tick += delegate { ticks++; };
+                t.Start();
+                for (int i = 0; i < 100 && t.Enabled; i++) System.Threading.Thread.Sleep(20);
+                Assert.False(t.Enabled);
+                c.CreateControl();
+                t.Start();
+                for (int i = 0; i < 100 && ticks == 0; i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                t.Stop();
+                Assert.True(ticks > 0);
+            }
         }
 
         [Fact]
