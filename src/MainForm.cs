@@ -30,7 +30,6 @@ namespace DorraVio
 
         private const string UiHost = "wly.local";
 
-        private HandleForm handle { get { return handleForm; } } // tay cầm
         private readonly ApiClient api = new ApiClient();
         private WebView2 game;                  // null ở full mode
         private readonly WebView2 panel = new WebView2(); // khung điều khiển, luôn tồn tại
@@ -41,7 +40,7 @@ namespace DorraVio
         private double animFrom, animTo;
         private readonly Stopwatch animClock = new Stopwatch();
         private readonly VsyncTimer animTimer;
-        private readonly HandleForm handleForm = new HandleForm();
+        private readonly HandleForm handleForm = new HandleForm(); // tay cầm
         private readonly PanelForm panelForm = new PanelForm();
         private readonly FrameForm frameForm = new FrameForm();
         private bool fullscreenSwitching;       // bỏ diễn hoạt panel khi đổi chế độ toàn màn hình
@@ -60,7 +59,7 @@ namespace DorraVio
         public MainForm()
         {
             Text = "Ngọa Long";
-            try { Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); } catch { }
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             BackColor = Color.Black;
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
@@ -70,7 +69,7 @@ namespace DorraVio
             DoubleBuffered = true;
             panel.DefaultBackgroundColor = Color.FromArgb(10, 16, 12);
             Controls.Add(panel);
-            handle.Click += delegate { TogglePanel(); };
+            handleForm.Click += delegate { TogglePanel(); };
             // Keys pressed while PanelForm has focus never reach this form's ProcessCmdKey, so the
             // same mapping is repeated there.
             panelForm.HotKey = delegate(Keys k)
@@ -123,7 +122,6 @@ namespace DorraVio
                     }
                 }
                 const string Args = "--autoplay-policy=no-user-gesture-required --disable-features=Translate,msSmartScreenProtection";
-                Environment.GetEnvironmentVariable("WLY_DEBUG_PORT");
                 var opts = new CoreWebView2EnvironmentOptions(Args, null, null, false, null);
                 // The user data lives under App.DataDir, so cookies and cache persist between
                 // runs.
@@ -319,7 +317,7 @@ namespace DorraVio
                 game.SetBounds(0, 0, cs.Width, cs.Height);
                 // Open reflects where the panel is heading, so a sliding panel already shows its
                 // end state.
-                handle.Open = PanelTarget() > 0;
+                handleForm.Open = PanelTarget() > 0;
             }
             else
             {
@@ -384,9 +382,9 @@ namespace DorraVio
                 {
                     // Show(owner) activates the new form. Focus is handed back to the main window
                     // only if it held focus before.
-                    bool owner = Form.ActiveForm == this;
+                    bool hadFocus = Form.ActiveForm == this;
                     panelForm.Show(this);
-                    if (owner) Activate();
+                    if (hadFocus) Activate();
                 }
             }
             else if (panelForm.Visible) panelForm.Hide();
@@ -405,9 +403,8 @@ namespace DorraVio
 
             int hx = fullscreen ? cli.Left + open
                    : (open > 0 ? panelX - open - HandleW + 1 : frm.Left - HandleW);
-            // Subtracting 42, which is HandleH / 2, centres the handle on the panel's vertical
-            // midpoint.
-            handle.Place(new Rectangle(hx, panelY + panelH / 2 - 42, HandleW, HandleH));
+            // Subtracting HandleH / 2 centres the handle on the panel's vertical midpoint.
+            handleForm.Place(new Rectangle(hx, panelY + panelH / 2 - HandleH / 2, HandleW, HandleH));
             if (!handleForm.Visible) handleForm.Show(this);
         }
 
@@ -435,20 +432,19 @@ namespace DorraVio
         {
             try
             {
-                var hf = handle;
-                hf.Fill = ColorTranslator.FromHtml(bg);
-                hf.Border = ColorTranslator.FromHtml(line);
-                hf.Accent = ColorTranslator.FromHtml(accent);
+                handleForm.Fill = ColorTranslator.FromHtml(bg);
+                handleForm.Border = ColorTranslator.FromHtml(line);
+                handleForm.Accent = ColorTranslator.FromHtml(accent);
                 // An empty metal value falls back to "gold". An unreadable colour skips the whole
                 // theme, and the error is logged.
                 if (string.IsNullOrEmpty(metal)) metal = "gold";
-                hf.Metal = metal;
+                handleForm.Metal = metal;
                 frameForm.Metal = metal;
                 frameForm.Redraw();
-                hf.Redraw();
+                handleForm.Redraw();
                 // The part of the panel form outside the rounded border gets the panel's fill
                 // colour.
-                panelForm.BackColor = hf.Fill; // phần nền lộ ngoài viền bo cùng màu panel
+                panelForm.BackColor = handleForm.Fill; // phần nền lộ ngoài viền bo cùng màu panel
             }
             catch (Exception e) { App.Log("theme: " + e.Message); }
         }
@@ -541,15 +537,15 @@ namespace DorraVio
             animClock.Restart();
             animTimer.Start();
             // The handle shows the end state as soon as the slide starts, not when it ends.
-            handle.Open = open;
-            handle.Redraw();                 // ngay: đúng trạng thái mở/đóng
+            handleForm.Open = open;
+            handleForm.Redraw();             // ngay: đúng trạng thái mở/đóng
         }
 
         /// <summary>
         /// The panel opens when its target is under half of PanelW (220 / 2 = 110), and closes
         /// otherwise.
         /// </summary>
-        private void TogglePanel() { SetPanelOpen(PanelTarget() < 110); }
+        private void TogglePanel() { SetPanelOpen(PanelTarget() < PanelW / 2); }
 
         private void AfterPanelChange()
         {
@@ -1042,7 +1038,7 @@ namespace DorraVio
             // try, nothing is sent and too_big is returned.
             for (int i = 0; i < 4; i++)
             {
-                var pl = new Dictionary<string, object> { { "desc", desc }, { "ver", "1.22" }, { "sid", sid },
+                var pl = new Dictionary<string, object> { { "desc", desc }, { "ver", App.Version }, { "sid", sid },
                     { "log", logText }, { "machine", machine } };
                 if (Json.To(pl).Length < 540000) { r = api.Call("POST", "/api/report", pl, 25000); break; }
                 logText = logText.Substring(logText.Length / 2); // thừa kích thước: cắt nhật ký và thử lại
@@ -1115,7 +1111,7 @@ namespace DorraVio
             }
             catch { }
             try { mi["webview2"] = CoreWebView2Environment.GetAvailableBrowserVersionString(null, null); } catch { }
-            mi["launcher"] = "1.22";
+            mi["launcher"] = App.Version;
             return mi;
         }
 
@@ -1136,7 +1132,7 @@ namespace DorraVio
                 case "boot":
                     var v = Vault.Load();
                     return Ok(new Dictionary<string, object> {
-                        { "version", "1.22" },
+                        { "version", App.Version },
                         { "dev", App.Dev },
                         { "res", App.Play.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? new Uri(App.Play).GetLeftPart(UriPartial.Authority) : "" },
                         { "session", new Dictionary<string, object> {
@@ -1187,7 +1183,7 @@ namespace DorraVio
                     api.Call("POST", "/api/logout", new Dictionary<string, object>(), 9000);
                     api.Token = ""; api.Username = "";
                     if (Json.Bool(a, "forget")) Vault.Forget(); // đăng xuất thủ công: không tự đăng nhập lại
-                    BeginInvoke((Action)(HideGame));
+                    BeginInvoke((Action)HideGame);
                     return Ok();
                 case "api":  // chỉ đường dẫn trong danh sách cho phép; token gắn ở client
                     string path = Json.Str(a, "path"), qs = "";
