@@ -10,9 +10,9 @@ namespace DorraVio
         [STAThread]
         private static int Main(string[] args)
         {
-            // The OR keeps protocols already enabled. If the runtime rejects the raw values, only
-            // Tls12 is added.
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(3072 | 12288); }
+            // The OR keeps protocols already enabled. If the runtime rejects Tls13, only Tls12 is
+            // added.
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch (NotSupportedException) { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
             if (Array.IndexOf(args, "--selftest") >= 0) { return SelfTest(); }
             // Tên mutex theo WLY_DATA_DIR (chế độ cách ly).
@@ -25,7 +25,7 @@ namespace DorraVio
             DateTime deadline = DateTime.Now.AddSeconds(afterUpdate ? 20 : 0);
             do
             {
-                for (int i = 0; i < 3 && slot == null; i++)
+                for (int i = 0; i < App.MaxWindows && slot == null; i++)
                 {
                     Mutex m = new Mutex(false, mtx + "_slot" + i);
                     bool got;
@@ -38,7 +38,7 @@ namespace DorraVio
             } while (slot == null && DateTime.Now < deadline);
             if (slot == null)
             {
-                MessageBox.Show("Đã mở tối đa " + 3 + " cửa sổ Ngọa Long.", "Ngọa Long", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("Đã mở tối đa " + App.MaxWindows + " cửa sổ Ngọa Long.", "Ngọa Long", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return 0;
             }
             using (slot)

@@ -166,7 +166,7 @@ static class ResCache {
         HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(url.ToString());
         rq.Timeout = 20000; rq.ReadWriteTimeout = 20000;
         rq.Proxy = null; rq.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-        rq.UserAgent = "DorraVio-Launcher/1.22";
+        rq.UserAgent = "DorraVio-Launcher/" + App.Version;
         rq.Headers[App.ClientHeader] = App.ClientKey;
         byte[] data;
         try {
@@ -299,7 +299,7 @@ static class ResCache {
                 // concurrently, so this runs under gate.
                 man = mf; have.Clear(); verified.Clear(); t0Have = t0Need = diskBytes = haveBytes = needBytes = 0; diskFiles = haveFiles = needFiles = 0;
                 foreach (KeyValuePair<string, string> kv in keep) have[kv.Key] = kv.Value;
-                foreach (KeyValuePair<string, ResCache.Entry> kv in mf) {
+                foreach (KeyValuePair<string, Entry> kv in mf) {
                     bool haveIt = have.ContainsKey(kv.Key);
                     if (haveIt) { diskBytes += kv.Value.Size; diskFiles++; }
                     if (kv.Value.Tier <= 1) {
@@ -386,7 +386,7 @@ static class ResCache {
         try {
             HttpWebRequest rq = (HttpWebRequest)WebRequest.Create(origin + "/res-manifest.txt");
             rq.Timeout = 15000; rq.ReadWriteTimeout = 15000; rq.Proxy = null;
-            rq.UserAgent = "DorraVio-Launcher/1.22";
+            rq.UserAgent = "DorraVio-Launcher/" + App.Version;
             rq.Headers[App.ClientHeader] = App.ClientKey;
             rq.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             // If-None-Match is sent only when both the manifest and its ETag exist, so a 304
@@ -422,9 +422,9 @@ static class ResCache {
             // including the header, are skipped. If the SHA is 64 characters, Ver is "s:"+sha.
             // Otherwise Ver is size + "." + f[3], so size 1024 with f[3] "7" gives "1024.7".
             if (f.Length >= 4 && int.TryParse(f[0], out t) && long.TryParse(f[2], out sz)) {
-                string skey = f.Length >= 5 ? f[4].Trim() : "";
+                string sha = f.Length >= 5 ? f[4].Trim() : "";
                 string legacy = f[2] + "." + f[3];
-                d[f[1]] = new Entry { Tier = t, Size = sz, Ver = skey.Length == 64 ? "s:" + skey : legacy, LegacyVer = legacy, Sha = skey };
+                d[f[1]] = new Entry { Tier = t, Size = sz, Ver = sha.Length == 64 ? "s:" + sha : legacy, LegacyVer = legacy, Sha = sha };
             }
         }
         return d;

@@ -40,9 +40,9 @@ namespace DorraVio {
                                 // A tick posted before Stop, or by an older thread, can still
                                 // arrive here, so it is checked again.
                                 if (on && my == gen) {
-                                    EventHandler key = Tick;
-                                    if (key != null)
-                                        key(this, EventArgs.Empty);
+                                    EventHandler handler = Tick;
+                                    if (handler != null)
+                                        handler(this, EventArgs.Empty);
                                 }
                             }));
                         } catch {
