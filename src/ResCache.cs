@@ -301,12 +301,11 @@ static class ResCache {
                 foreach (KeyValuePair<string, string> kv in keep) have[kv.Key] = kv.Value;
                 foreach (KeyValuePair<string, Entry> kv in mf) {
                     bool haveIt = have.ContainsKey(kv.Key);
-                    if (haveIt) { diskBytes += kv.Value.Size; diskFiles++; }
+                    if (haveIt) Tally(kv.Value, 1);
                     if (kv.Value.Tier <= 1) {
                         needBytes += kv.Value.Size; needFiles++;
-                        if (kv.Value.Tier == 0) { t0Need += kv.Value.Size; if (haveIt) t0Have += kv.Value.Size; }
-                        if (haveIt) { haveBytes += kv.Value.Size; haveFiles++; }
-                        else queue.Add(kv.Key);
+                        if (kv.Value.Tier == 0) t0Need += kv.Value.Size;
+                        if (!haveIt) queue.Add(kv.Key);
                     }
                 }
                 // "done" here means nothing is queued. The lanes below still start and exit at
